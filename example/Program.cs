@@ -26,9 +26,9 @@ while ((line = Console.ReadLine()) != null)
                     Console.WriteLine($"No projectile {w[1]}");
                 break;
             case "hit":
-                Character target = PlayerActions.MeleeHit(w[1], Arg(2));
+                Character target = PlayerActions.MeleeHit(w[1], Arg(2), out float damage);
                 Console.WriteLine(target == null ? "No creature to hit"
-                    : $"You hit {target.m_name} with {Arg(2)} {w[1]}: health {target.GetHealth():0.0}{(target.IsDead() ? ", dead" : "")}");
+                    : $"You hit {target.m_name} with {Arg(2)} {w[1]}: {damage:0.0} damage, health {target.GetHealth():0.0}{(target.IsDead() ? ", dead" : "")}");
                 break;
             case "wait":
                 Engine.Run(Arg(1));

@@ -100,7 +100,7 @@ public class FrostIceTests
             Assert.True(Figure(sheet, "tilt") < 0.5f);
             PlayerAt(sheet.transform.position + Vector3.up * 0.5f);
             Engine.Run(3f);
-            Assert.Equal("visual", Host.Player.GetLastGroundCollider().transform.parent.name);
+            Assert.Equal("visual", Me.GetLastGroundCollider().transform.parent.name);
             Assert.True(Figure(sheet, "wave") < calm - 0.05f);
             PlayerAt(sheet.transform.position + sheet.transform.right + Vector3.up * 0.5f);
             Engine.Run(3f);

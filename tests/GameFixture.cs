@@ -32,9 +32,9 @@ public class GameCollection : ICollectionFixture<GameFixture> { }
 
 public static class Host
 {
-    public static Player Player => Player.m_localPlayer;
+    public static Player Me => Player.m_localPlayer;
 
-    public static void PlayerAt(Vector3 pos) => Player.TeleportTo(pos, Quaternion.Euler(0f, 90f, 0f), false);
+    public static void PlayerAt(Vector3 pos) => Me.TeleportTo(pos, Quaternion.Euler(0f, 90f, 0f), false);
 
     public static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 

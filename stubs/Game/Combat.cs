@@ -92,7 +92,7 @@ public class Character : MonoBehaviour, IDestructible
     public float m_health = 100f;
     public float m_speed = 4f;
     public float m_swimSpeed = 2f;
-    public float m_swimDepth = 1.2f;
+    public float m_swimDepth = 1.6f;
     public HitData.DamageModifiers m_damageModifiers;
 
     public ZNetView m_nview;
@@ -471,19 +471,23 @@ public static class PlayerActions
         return projectile;
     }
 
-    /// <summary>The player's melee hit of one damage type on the nearest creature; returns it, or null when there is none.</summary>
-    public static Character MeleeHit(string damageType, float amount)
+    /// <summary>The player's melee hit of one damage type on the nearest creature; returns it (null when there is none)
+    /// and the damage it took.</summary>
+    public static Character MeleeHit(string damageType, float amount, out float damageTaken)
     {
         Player player = Player.m_localPlayer;
         Character target = Character.GetAllCharacters().Where(c => c != player && !c.IsDead())
             .OrderBy(c => Vector3.Distance(c.transform.position, player.transform.position)).FirstOrDefault();
+        damageTaken = 0f;
         if (target == null) return null;
+        float health = target.GetHealth();
         var hit = new HitData { m_attacker = player.GetZDOID(), m_skill = damageType == "pickaxe" ? Skills.SkillType.Pickaxes : Skills.SkillType.Clubs };
         object damage = hit.m_damage;
         typeof(HitData.DamageTypes).GetField("m_" + damageType).SetValue(damage, amount);
         hit.m_damage = (HitData.DamageTypes)damage;
         hit.m_point = target.GetCenterPoint();
         target.Damage(hit);
+        damageTaken = health - target.GetHealth();
         return target;
     }
 }

@@ -95,7 +95,7 @@ public static class World
     public static readonly Vector3 BaseCenter = new Vector3(-7f, 32f, 7f);
     public static readonly Vector3 LoneWall = new Vector3(-7f, 32f, -7f);
     public static readonly Vector3 Garden = new Vector3(-18f, 32f, 0f);
-    public static readonly Vector3 CreatureSpawn = new Vector3(10f, 28.8f, 0f);
+    public static readonly Vector3 CreatureSpawn = new Vector3(10f, 28.4f, 0f);
 
     public static Terminal Console { get; private set; }
     private static Transform s_content;
