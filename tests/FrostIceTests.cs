@@ -124,13 +124,16 @@ public class FrostIceTests
         sheet.GetComponent<ZNetView>().InvokeRPC("EE_IceRefresh", 100f);
         Assert.True(End(sheet) > end + TimeSpan.TicksPerSecond * 60);
 
-        end = End(sheet);
+        sheet = SheetsNear(at, 12f).OrderBy(s => s.transform.position.x).Last();
+        IceSheet[] sheets = SheetsNear(at, 12f);
+        long[] ends = sheets.Select(End).ToArray();
         Engine.Run(2f);
-        PlayerAt(new Vector3(-2f, 32f, -30f));
+        PlayerAt(new Vector3(-2f, 32f, sheet.transform.position.z));
         Projectile shard = PlayerActions.Cast("staff_iceshard_projectile", sheet.transform.position.x, sheet.transform.position.z);
         With(ElementalEffectsPlugin.SheetDuration, 600f, () => Engine.Run(1f));
         Assert.True(shard == null);
-        Assert.True(End(sheet) > end);
+        Assert.Equal(sheets.Length, SheetsNear(at, 12f).Length);
+        Assert.Single(sheets.Zip(ends), p => End(p.First) > p.Second + TimeSpan.TicksPerSecond * 800);
         PlayerAt(World.PlayerSpawn);
     }
 

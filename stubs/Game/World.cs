@@ -141,7 +141,7 @@ public static class World
         Spawn("wood_wall", LoneWall);
         Spawn("sapling_carrot", Garden + new Vector3(0f, 0f, -1f));
         Spawn("sapling_turnip", Garden + new Vector3(0f, 0f, 1f));
-        Spawn("SeaBeast", CreatureSpawn).GetComponent<Character>().GetSEMan().AddStatusEffect(SEMan.s_statusEffectWet);
+        Spawn("SeaBeast", CreatureSpawn, Quaternion.Euler(0f, -90f, 0f)).GetComponent<Character>().GetSEMan().AddStatusEffect(SEMan.s_statusEffectWet);
 
         Player player = Spawn("Player", PlayerSpawn, Quaternion.Euler(0f, 90f, 0f)).GetComponent<Player>();
         Player.m_localPlayer = player;

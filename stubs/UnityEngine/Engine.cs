@@ -17,8 +17,8 @@ namespace UnityEngine
         internal static void Register(Component c) => s_components.Add(c);
         internal static void Unregister(Component c) => s_components.Remove(c);
 
-        /// <summary>Live components of a type, in creation order.</summary>
-        public static IEnumerable<T> All<T>() => s_components.Where(c => !c.m_destroyed).OfType<T>();
+        /// <summary>Live components of a type on active objects, in creation order.</summary>
+        public static IEnumerable<T> All<T>() => s_components.Where(c => !c.m_destroyed && c.gameObject.activeInHierarchy).OfType<T>();
 
         internal static void Wake(GameObject go)
         {
@@ -70,7 +70,7 @@ namespace UnityEngine
             Time.time += Time.fixedDeltaTime;
             Each("FixedUpdate");
             foreach (Rigidbody body in All<Rigidbody>().ToList())
-                if (!body.isKinematic && body.gameObject.activeInHierarchy) body.Integrate(Time.fixedDeltaTime);
+                if (!body.isKinematic) body.Integrate(Time.fixedDeltaTime);
             Each("Update");
             foreach (Coroutine co in s_coroutines.ToList())
                 if (co.Owner == null || !co.Routine.MoveNext()) s_coroutines.Remove(co);

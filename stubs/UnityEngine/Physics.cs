@@ -85,7 +85,7 @@ namespace UnityEngine
         public static void IgnoreCollision(Collider a, Collider b) => s_ignored.Add((a, b));
 
         private static IEnumerable<Collider> Query(int mask, QueryTriggerInteraction q) =>
-            Engine.All<Collider>().Where(c => c.enabled && c.gameObject.activeInHierarchy && (mask & (1 << c.gameObject.layer)) != 0
+            Engine.All<Collider>().Where(c => c.enabled && (mask & (1 << c.gameObject.layer)) != 0
                 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore));
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) =>
