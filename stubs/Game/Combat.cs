@@ -329,7 +329,9 @@ public class Projectile : MonoBehaviour
 
     private Character m_owner;
     private Vector3 m_vel;
+#pragma warning disable CS0169 // read by the plug-in through reflection; no projectile here bounces
     private int m_bounceCount;
+#pragma warning restore CS0169
     private HitData m_originalHitData;
     private ZNetView m_nview;
     private bool m_didHit;

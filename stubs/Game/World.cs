@@ -180,9 +180,10 @@ public static class World
         return box;
     }
 
-    private static GameObject Effect(string name, float timeout = 2f)
+    private static GameObject Effect(string name, float timeout = 2f, bool networked = false)
     {
         GameObject go = Prefab(name);
+        if (networked) go.AddComponent<ZNetView>();
         go.AddComponent<TimedDestruction>().m_timeout = timeout;
         return go;
     }
@@ -294,17 +295,13 @@ public static class World
         fireball.m_damage.m_fire = 60f;
         fireball.m_damage.m_blunt = 20f;
         fireball.m_aoe = 3f;
-        fireball.m_spawnOnHit = Prefab("fireball_flames");
-        fireball.m_spawnOnHit.AddComponent<ZNetView>();
-        fireball.m_spawnOnHit.AddComponent<TimedDestruction>().m_timeout = 5f;
+        fireball.m_spawnOnHit = Effect("fireball_flames", 5f, networked: true);
 
         Projectile nature = ProjectilePrefab("staff_greenroots_projectile", 1f, rootsHit);
         nature.m_damage.m_blunt = 10f;
         nature.m_damage.m_poison = 10f;
         nature.m_aoe = 2f;
-        nature.m_spawnOnHit = Prefab("greenroots_roots");
-        nature.m_spawnOnHit.AddComponent<ZNetView>();
-        nature.m_spawnOnHit.AddComponent<TimedDestruction>().m_timeout = 10f;
+        nature.m_spawnOnHit = Effect("greenroots_roots", 10f, networked: true);
 
         ItemDrop coal = Item("Coal", "$item_coal"), wood = Item("Wood", "$item_wood");
         ItemDrop carrotSeeds = Item("CarrotSeeds", "$item_carrotseeds"), turnipSeeds = Item("TurnipSeeds", "$item_turnipseeds");

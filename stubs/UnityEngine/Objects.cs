@@ -342,7 +342,7 @@ namespace UnityEngine
             for (Type type = from.GetType(); type != null && type != typeof(Object); type = type.BaseType)
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if ((f.IsPublic || f.IsDefined(typeof(SerializeField)) || (type.Assembly == typeof(Object).Assembly && f.Name.StartsWith("<")))
-                        && !f.IsInitOnly && !f.IsNotSerialized)
+                        && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute)))
                         f.SetValue(to, CopyValue(f.GetValue(from), map));
         }
 
@@ -371,7 +371,7 @@ namespace UnityEngine
                 foreach (object item in list) nl.Add(CopyValue(item, map));
                 return nl;
             }
-            if (!type.IsSerializable) return v;
+            if (!type.IsDefined(typeof(SerializableAttribute), false)) return v;
             object copy = Activator.CreateInstance(type, true);
             map[v] = copy;
             CopyFields(v, copy, map);
