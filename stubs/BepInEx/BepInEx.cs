@@ -79,19 +79,15 @@ namespace BepInEx.Configuration
     public class ConfigEntry<T>
     {
         public T Value { get; set; }
-        public T DefaultValue { get; }
-        internal ConfigEntry(T value, T defaultValue) { Value = value; DefaultValue = defaultValue; }
+        internal ConfigEntry(T value) { Value = value; }
     }
 
     /// <summary>Reads "[Section]" and "Key = value" lines of its file, when the file is there.</summary>
     public class ConfigFile
     {
         private readonly Dictionary<(string, string), string> _stored = new Dictionary<(string, string), string>();
-        public string ConfigFilePath { get; }
-
         public ConfigFile(string path)
         {
-            ConfigFilePath = path;
             if (!File.Exists(path)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(path))
@@ -115,7 +111,7 @@ namespace BepInEx.Configuration
                 catch (Exception e) when (e is FormatException or NotSupportedException or ArgumentException) { }
             }
             if (configDescription?.AcceptableValues != null) value = (T)configDescription.AcceptableValues.Clamp(value);
-            return new ConfigEntry<T>(value, defaultValue);
+            return new ConfigEntry<T>(value);
         }
 
         // Colours are stored as hex RRGGBBAA.

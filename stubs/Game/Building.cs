@@ -141,11 +141,7 @@ public class Plant : MonoBehaviour
     }
 }
 
-public class Pickable : MonoBehaviour
-{
-    public GameObject m_itemPrefab;
-    public int m_amount = 1;
-}
+public class Pickable : MonoBehaviour { }
 
 /// <summary>A ward: building and planting inside its radius is refused while it is enabled.</summary>
 public class PrivateArea : MonoBehaviour
