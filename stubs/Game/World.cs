@@ -21,7 +21,7 @@ public class Heightmap : MonoBehaviour
     private void Awake() => s_heightmaps.Add(this);
     private void OnDestroy() => s_heightmaps.Remove(this);
 
-    private static bool Covers(Bounds b, Vector3 p) => p.x >= b.min.x && p.x < b.max.x && p.z >= b.min.z && p.z < b.max.z;
+    internal static bool Covers(Bounds b, Vector3 p) => p.x >= b.min.x && p.x < b.max.x && p.z >= b.min.z && p.z < b.max.z;
 
     public static Heightmap FindHeightmap(Vector3 p) => s_heightmaps.FirstOrDefault(h => Covers(h.GetComponent<Collider>().bounds, p));
     public static Biome FindBiome(Vector3 p) => FindHeightmap(p)?.m_biome ?? Biome.None;
@@ -38,11 +38,7 @@ public class WaterVolume : MonoBehaviour
     private void Awake() => s_volumes.Add(this);
     private void OnDestroy() => s_volumes.Remove(this);
 
-    internal static WaterVolume At(Vector3 p) => s_volumes.FirstOrDefault(v =>
-    {
-        Bounds b = v.GetComponent<Collider>().bounds;
-        return p.x >= b.min.x && p.x < b.max.x && p.z >= b.min.z && p.z < b.max.z;
-    });
+    internal static WaterVolume At(Vector3 p) => s_volumes.FirstOrDefault(v => Heightmap.Covers(v.GetComponent<Collider>().bounds, p));
 
     public float GetWaterSurface(Vector3 point, float waveFactor = 1f) =>
         m_level + waveFactor * m_waveHeight * Mathf.Sin(point.x * 0.45f + Time.time * 1.3f) * Mathf.Cos(point.z * 0.3f + Time.time * 0.8f);
