@@ -48,6 +48,41 @@ public class FrostIceTests
     }
 
     [Fact]
+    public void ConsoleCommandsFindTheCoastFreezeAPathReportAndShoot()
+    {
+        Terminal console = World.Console;
+        PlayerAt(new Vector3(-40f, 32f, 200f));
+        Assert.True(console.TryRunCommand("ee_findcoast"));
+        Vector3 pos = Me.transform.position, fwd = Me.transform.forward;
+        Assert.NotEqual(-40f, pos.x);
+        Assert.True(WorldGenerator.instance.GetHeight(pos.x, pos.z) >= WorldGenerator.SeaLevel);
+        Assert.True(pos.y > WorldGenerator.instance.GetHeight(pos.x, pos.z));
+        Assert.All(new[] { 14f, 30f }, d => Assert.True(ZoneSystem.instance.GetGroundHeight(pos + fwd * d) < Floating.GetLiquidLevel(pos + fwd * d, 0f)));
+
+        IceSheet[] before = IceSheet.Instances.Where(s => s != null).ToArray();
+        Assert.True(console.TryRunCommand("ee_icetest 3"));
+        IceSheet[] made = IceSheet.Instances.Where(s => s != null).Except(before).ToArray();
+        Assert.NotEmpty(made);
+        Assert.All(made, s => Assert.True(Vector3.Dot(s.transform.position - pos, fwd) > 0f));
+        Engine.Run(1f);
+        Assert.NotNull(Me.GetLastGroundCollider()?.GetComponentInParent<IceSheet>());
+
+        int lines = console.m_output.Count;
+        Assert.True(console.TryRunCommand("ee_status"));
+        string[] status = console.m_output.Skip(lines).ToArray();
+        Assert.StartsWith("player at", status[0]);
+        Assert.Contains("standingOn=ice_frag_", status[0]);
+        Assert.Equal(IceSheet.Instances.Count(s => s != null), status.Count(l => l.StartsWith("sheet ")));
+
+        IceSheet[] sheets = IceSheet.Instances.Where(s => s != null).ToArray();
+        long[] ends = sheets.Select(End).ToArray();
+        Assert.True(console.TryRunCommand("ee_shoot 10"));
+        Engine.Run(1f);
+        Assert.True(IceSheet.Instances.Count(s => s != null) > sheets.Length || sheets.Zip(ends).Any(p => p.First != null && End(p.First) > p.Second));
+        PlayerAt(World.PlayerSpawn);
+    }
+
+    [Fact]
     public void FreezingNearAFloeRefreshesItInsteadOfMakingANewSheet()
     {
         var at = new Vector3(20f, 30f, 80f);
