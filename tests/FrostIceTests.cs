@@ -51,17 +51,18 @@ public class FrostIceTests
     public void ConsoleCommandsFindTheCoastFreezeAPathReportAndShoot()
     {
         Terminal console = World.Console;
+        IceSheet[] Live() => IceSheet.Instances.Where(s => s != null).ToArray();
         PlayerAt(new Vector3(-40f, 32f, 200f));
         Assert.True(console.TryRunCommand("ee_findcoast"));
         Vector3 pos = Me.transform.position, fwd = Me.transform.forward;
         Assert.NotEqual(-40f, pos.x);
-        Assert.True(WorldGenerator.instance.GetHeight(pos.x, pos.z) >= WorldGenerator.SeaLevel);
-        Assert.True(pos.y > WorldGenerator.instance.GetHeight(pos.x, pos.z));
+        float land = WorldGenerator.instance.GetHeight(pos.x, pos.z);
+        Assert.True(land >= WorldGenerator.SeaLevel && pos.y > land);
         Assert.All(new[] { 14f, 30f }, d => Assert.True(ZoneSystem.instance.GetGroundHeight(pos + fwd * d) < Floating.GetLiquidLevel(pos + fwd * d, 0f)));
 
-        IceSheet[] before = IceSheet.Instances.Where(s => s != null).ToArray();
+        IceSheet[] before = Live();
         Assert.True(console.TryRunCommand("ee_icetest 3"));
-        IceSheet[] made = IceSheet.Instances.Where(s => s != null).Except(before).ToArray();
+        IceSheet[] made = Live().Except(before).ToArray();
         Assert.NotEmpty(made);
         Assert.All(made, s => Assert.True(Vector3.Dot(s.transform.position - pos, fwd) > 0f));
         Engine.Run(1f);
@@ -72,13 +73,13 @@ public class FrostIceTests
         string[] status = console.m_output.Skip(lines).ToArray();
         Assert.StartsWith("player at", status[0]);
         Assert.Contains("standingOn=ice_frag_", status[0]);
-        Assert.Equal(IceSheet.Instances.Count(s => s != null), status.Count(l => l.StartsWith("sheet ")));
+        Assert.Equal(Live().Length, status.Count(l => l.StartsWith("sheet ")));
 
-        IceSheet[] sheets = IceSheet.Instances.Where(s => s != null).ToArray();
+        IceSheet[] sheets = Live();
         long[] ends = sheets.Select(End).ToArray();
         Assert.True(console.TryRunCommand("ee_shoot 10"));
         Engine.Run(1f);
-        Assert.True(IceSheet.Instances.Count(s => s != null) > sheets.Length || sheets.Zip(ends).Any(p => p.First != null && End(p.First) > p.Second));
+        Assert.True(Live().Length > sheets.Length || sheets.Zip(ends).Any(p => p.First != null && End(p.First) > p.Second));
         PlayerAt(World.PlayerSpawn);
     }
 
