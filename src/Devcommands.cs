@@ -155,7 +155,8 @@ namespace ElementalEffects
                     {
                         Player p = Player.m_localPlayer;
                         if (p == null || ZNetScene.instance == null) return;
-                        float pitch = args.Length > 1 && float.TryParse(args[1], out var pv) ? pv : 25f;
+                        float pitch = args.Length > 1 && float.TryParse(args[1],
+                            NumberStyles.Float, CultureInfo.InvariantCulture, out var pv) ? pv : 25f;
                         // Uses only the first name in the comma-separated projectile list.
                         string prefab = ElementalEffectsPlugin.FrostProjectiles.Value.Split(',')[0].Trim();
                         GameObject go = ZNetScene.instance.GetPrefab(prefab);

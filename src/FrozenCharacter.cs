@@ -25,6 +25,7 @@ internal class FrozenCharacter : MonoBehaviour
     internal float LastShellHit = -1f;
     internal ZDOID LastDirectAttacker;
     internal ZDOID LastShellAttacker;
+    internal HitData ShellPassing;
     private static Material _iceMaterial;
     private static bool _loggedMaterial;
     private readonly List<Material> _made = new List<Material>();
@@ -427,7 +428,9 @@ internal class FrozenShellHit : MonoBehaviour, IDestructible
             return;
         Frozen.LastShellHit = Time.time;
         Frozen.LastShellAttacker = hit.m_attacker;
+        Frozen.ShellPassing = hit;
         character.Damage(hit);
+        Frozen.ShellPassing = null;
     }
 }
 
@@ -440,10 +443,10 @@ internal static class FrozenDirectHitPatch
         FrozenCharacter frozen = __instance.GetComponent<FrozenCharacter>();
         if (frozen == null || hit == null)
             return true;
-        // Character.Damage called from FrozenShellHit.Damage runs through this prefix in the same
-        // frame, so Time.time equals LastShellHit and the difference is 0. Letting it through here
-        // keeps the 0.25 s check below from dropping the shell's own hit.
-        if (Time.time - frozen.LastShellHit < 0.01f)
+        // Character.Damage called from FrozenShellHit.Damage runs through this prefix with the
+        // shell's own hit. Letting that one through keeps the 0.25 s check below from dropping it,
+        // while the same swing reaching the body later in the frame is still dropped.
+        if (hit == frozen.ShellPassing)
             return true; // the hit the shell is passing on right now
         // Hits from another attacker, or from the same attacker after 0.25 s, still land.
         if (Time.time - frozen.LastShellHit < 0.25f && frozen.LastShellAttacker == hit.m_attacker)

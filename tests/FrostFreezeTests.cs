@@ -148,6 +148,10 @@ public class FrostFreezeTests
         Engine.Run(0.02f);
         c.Damage(pierce.Clone());
         Assert.Equal(health - 20f, c.GetHealth(), 3);
+        Engine.Run(0.3f);
+        shell.Damage(pierce.Clone());
+        c.Damage(pierce.Clone());
+        Assert.Equal(health - 30f, c.GetHealth(), 3);
 
         Engine.Run(0.3f);
         int shatters = Count<TimedDestruction>(c.transform.position, 5f, t => t.name.StartsWith("vfx_ice_destroyed"));
