@@ -8,14 +8,14 @@ namespace ElementalEffects
         // Heave, roll and pitch of the floe from buoyancy at the sample points, player weight and damping
         private void Simulate(float dt, float r, float follow, float tiltK)
         {
-            float gc = ElementalEffectsPlugin.IceDensity.Value;
-            float a = ElementalEffectsPlugin.Thickness.Value;
-            float b = ElementalEffectsPlugin.WaterDrag.Value;
+            float density = ElementalEffectsPlugin.IceDensity.Value;
+            float thickness = ElementalEffectsPlugin.Thickness.Value;
+            float drag = ElementalEffectsPlugin.WaterDrag.Value;
             // Each of the n sample points stands for an equal share of the disc area.
             int n = Grid.Length;
             float area = Mathf.PI * r * r;
             float cell = area / n;
-            float m = gc * area * a;
+            float m = density * area * thickness;
             // Disc inertia m r²/4. The 1.5 factor on heave and tilt adds inertia beyond the slab's
             // own mass.
             float ipitch = m * r * r / 4f;
@@ -23,10 +23,10 @@ namespace ElementalEffects
             float ir = ipitch * 1.5f;
             float k = 10055.25f * area;
             float kr = 10055.25f * area * r * r / 4f;
-            // Damping 2·b·√(k·I) makes b the damping ratio: 1 settles without overshoot, and below
-            // 1 it bobs.
-            float dh = 2f * b * Mathf.Sqrt(k * ih);
-            float dr = 2f * b * Mathf.Sqrt(kr * ir);
+            // Damping 2·drag·√(k·I) makes drag the damping ratio: 1 settles without overshoot, and
+            // below 1 it bobs.
+            float dh = 2f * drag * Mathf.Sqrt(k * ih);
+            float dr = 2f * drag * Mathf.Sqrt(kr * ir);
 
             _loads.Clear();
             float mass = ElementalEffectsPlugin.PlayerMass.Value;
@@ -62,7 +62,7 @@ namespace ElementalEffects
                     float z = Grid[i].y * r;
                     float surface = _waveY + sr * x - sp * z;
                     // Submerged depth of this point, clamped to the slab thickness
-                    float sink = Mathf.Clamp(_wave[i] * follow + _calm[i] - (surface - a), 0f, a);
+                    float sink = Mathf.Clamp(_wave[i] * follow + _calm[i] - (surface - thickness), 0f, thickness);
                     float f = 10055.25f * cell * sink;
                     force += f;
                     torque += f * x * tiltK;

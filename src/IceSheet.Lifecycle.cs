@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using static ElementalEffects.IceSheet;
 
 namespace ElementalEffects
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using static ElementalEffects.IceSheet;
 
 namespace ElementalEffects
 {
