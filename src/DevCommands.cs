@@ -50,8 +50,8 @@ namespace ElementalEffects
         {
             // Readings at or below -1000 are treated as no liquid here. Otherwise the ground must
             // sit more than 3 m below the surface, so shallow water does not count.
-            float l = Floating.GetLiquidLevel(p, 0f, LiquidType.Water);
-            return l > -1000f && ZoneSystem.instance.GetGroundHeight(p) < l - 3f;
+            float level = Floating.GetLiquidLevel(p, 0f, LiquidType.Water);
+            return level > -1000f && ZoneSystem.instance.GetGroundHeight(p) < level - 3f;
         }
 
         [HarmonyPatch(typeof(Terminal), nameof(Terminal.InitTerminal))]
@@ -105,15 +105,15 @@ namespace ElementalEffects
                                 if (h < 31f || h > 34f) continue;
                                 for (int a = 0; a < 16; a++)
                                 {
-                                    Vector3 out_ = Quaternion.Euler(0, a * 22.5f, 0) * Vector3.forward;
+                                    Vector3 seaward = Quaternion.Euler(0, a * 22.5f, 0) * Vector3.forward;
                                     // Requires the terrain to keep falling outward, below 25 at 14
                                     // m and below 24 at 30 m, so the player faces open sea rather
                                     // than a puddle.
-                                    if (WorldGenerator.instance.GetHeight(spot.x + out_.x * 14f, spot.z + out_.z * 14f) < 25f
-                                        && WorldGenerator.instance.GetHeight(spot.x + out_.x * 30f, spot.z + out_.z * 30f) < 24f)
+                                    if (WorldGenerator.instance.GetHeight(spot.x + seaward.x * 14f, spot.z + seaward.z * 14f) < 25f
+                                        && WorldGenerator.instance.GetHeight(spot.x + seaward.x * 30f, spot.z + seaward.z * 30f) < 24f)
                                     {
-                                        p.TeleportTo(new Vector3(spot.x, h + 1f, spot.z), Quaternion.LookRotation(out_), true);
-                                        Say(args, $"Coast at {spot.x:0},{spot.z:0} (height {h:0.0}), sea to {out_.x:0.0},{out_.z:0.0}");
+                                        p.TeleportTo(new Vector3(spot.x, h + 1f, spot.z), Quaternion.LookRotation(seaward), true);
+                                        Say(args, $"Coast at {spot.x:0},{spot.z:0} (height {h:0.0}), sea to {seaward.x:0.0},{seaward.z:0.0}");
                                         return;
                                     }
                                 }
