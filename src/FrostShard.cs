@@ -41,11 +41,10 @@ public class FrostShard : MonoBehaviour
         {
             // Set before freezing so a shard triggers only once even if it stays alive.
             _done = true;
-            float denom = _prev.y - pos.y;
             // Interpolates where the path met the surface. With prev 2, now -1 and liquid 0, t =
             // 2/3. A level step uses t = 1 to avoid dividing by zero.
             float t = Mathf.Approximately(_prev.y, pos.y) ? 1f
-                : Mathf.Clamp01((_prev.y - liquid) / denom);
+                : Mathf.Clamp01((_prev.y - liquid) / (_prev.y - pos.y));
             var point = Vector3.Lerp(_prev, pos, t);
             FrostIce.FreezeHit(point);
             if (ElementalEffectsPlugin.ShardStopsAtWater.Value && _projectile != null)
