@@ -256,7 +256,7 @@ namespace ElementalEffects
       Piece.GetAllPiecesInRadius(at, ElementalEffectsPlugin.NatureRadius.Value, _pieces);
       // Colliders and pieces in range both lead to plants, which may sit on a parent object.
       foreach (Component comp in Physics.OverlapSphere(at, ElementalEffectsPlugin.NatureRadius.Value, _spaceMask)
-                   .Select(x => (Component)x).Concat(_pieces))
+                   .Concat<Component>(_pieces))
       {
         Plant plant = comp.GetComponentInParent<Plant>();
         // A plant reached through several colliders or through both the physics query and the
@@ -324,13 +324,13 @@ namespace ElementalEffects
       if (options.Count == 0) return 0;
       // The piece placed by hand is preferred; a default tuple, whose first item is null, signals
       // that it is not among the options.
-      var pick = options.FirstOrDefault(p => p.Item1.name == _lastSeedPiece);
-      if (pick.Item1 == null)
+      var pick = options.FirstOrDefault(p => p.sapling.name == _lastSeedPiece);
+      if (pick.sapling == null)
         pick = inv.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x)
             .Select(i => options.FirstOrDefault(p =>
                 p.res.m_resItem.m_itemData.m_shared.m_name == i.m_shared.m_name))
             .FirstOrDefault(p => p.sapling != null);
-      if (pick.Item1 == null) return 0;
+      if (pick.sapling == null) return 0;
       (Piece sapling, Plant plant, Piece.Requirement res) = pick;
       // Neighbouring plants are at least two grow radii apart plus a small margin, with a floor of
       // 0.4. For a grow radius of 0.5, spacing is 1.05.
